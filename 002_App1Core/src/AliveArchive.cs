@@ -629,8 +629,8 @@ public static class AliveArchive
         var video = archive.Manifest.Resources.First(resource =>
             string.Equals(resource.Role, "pairedVideo", StringComparison.OrdinalIgnoreCase));
 
-        var writePhoto = mode is AliveSplitMode.Both or AliveSplitMode.PhotoOnly;
-        var writeVideo = mode is AliveSplitMode.Both or AliveSplitMode.VideoOnly;
+        var writePhoto = mode is AliveSplitMode.PhotoAndVideo or AliveSplitMode.PhotoOnly;
+        var writeVideo = mode is AliveSplitMode.PhotoAndVideo or AliveSplitMode.VideoOnly;
 
         string? photoPath = null;
         string? videoPath = null;
@@ -653,9 +653,9 @@ public static class AliveArchive
 
         if (writePhoto)
         {
-            // CreateNew means an existing file with the same name makes the split throw rather
-            // than overwrite it.
-            photoPath = Path.Combine(outputFolder, SanitizeExtractedFileName(photo.OriginalFilename, "photo"));
+            // An existing file with the same name is never overwritten: the output takes the next
+            // free " (2)", " (3)" name instead.
+            photoPath = MakeUniqueOutputPath(outputFolder, SanitizeExtractedFileName(photo.OriginalFilename, "photo"));
             await CopyPayloadRangeAsync(
                 input,
                 checked((ulong)archive.PayloadStart + photo.Offset),
@@ -673,7 +673,7 @@ public static class AliveArchive
 
         if (writeVideo)
         {
-            videoPath = Path.Combine(outputFolder, SanitizeExtractedFileName(video.OriginalFilename, "pairedVideo.mov"));
+            videoPath = MakeUniqueOutputPath(outputFolder, SanitizeExtractedFileName(video.OriginalFilename, "pairedVideo.mov"));
             await CopyPayloadRangeAsync(
                 input,
                 checked((ulong)archive.PayloadStart + video.Offset),

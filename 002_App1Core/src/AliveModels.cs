@@ -10,6 +10,8 @@ public sealed record AliveArchiveInfo(string FilePath, long FileLength, long Pay
 
 public sealed record AliveExtractedResources(string WorkspacePath, string PhotoPath, string VideoPath);
 
+public sealed record AliveSplitResult(string? PhotoPath, string? VideoPath);
+
 public sealed record BatchLivePair(string BaseName, string PairingKey, string PhotoPath, string VideoPath, BatchPairingMode Mode);
 
 /// <summary>

@@ -577,7 +577,7 @@ namespace App1.Core
 
                 byte[] chunk = new byte[tail.Length + read];
                 tail.CopyTo(chunk, 0);
-                Buffer.BlockCopy(buffer, 0, chunk, tail.Length, read);
+                System.Buffer.BlockCopy(buffer, 0, chunk, tail.Length, read);
                 foreach (string id in ExtractCanonicalUuids(chunk))
                 {
                     ids.Add(id);
