@@ -16,7 +16,7 @@ internal static class Program {
     internal const string PackageName = "MiraVia.MoonMarrow";
     internal const string PackageFamilyName = "MiraVia.MoonMarrow_ae8rzbwm6mg9c";
     internal const string AppVersion = "1.0.2.0";
-    internal const string ExpectedThumbprint = "E643CEA7223A73E275D97FA71B7EA6FE036749B6";
+    internal const string ExpectedThumbprint = "18B4E99BC4EADEB2078CDB450CDD42F99B66C0E6";
     internal const string BundleResource = "MoonMarrow.Bundle";
     internal const string CertResource = "MoonMarrow.Certificate";
 
