@@ -316,6 +316,16 @@ internal sealed class SetupForm : Form {
         });
     }
 
+    /// <summary>
+    /// The title bar and Alt+F4 are held back like the Close button while the worker runs.
+    /// </summary>
+    protected override void OnFormClosing(FormClosingEventArgs e) {
+        if (e.CloseReason == CloseReason.UserClosing && !closeButton.Enabled) {
+            e.Cancel = true;
+        }
+        base.OnFormClosing(e);
+    }
+
     private void LaunchButton_Click(object sender, EventArgs e) {
         try {
             Program.LaunchApp(installedPackageFamilyName);

@@ -42,6 +42,29 @@ public sealed class SetupTests : IDisposable {
     }
 
     [Fact]
+    public void Window_StaysOpenWhenClosedDuringInstall_AndClosesAfterIt() {
+        using (SetupForm form = new SetupForm()) {
+            form.Show();
+            Button[] buttons = form.Controls.OfType<Button>().ToArray();
+            Button close = buttons.Single(button => button.Text == "Close");
+            buttons.Single(button => button.Text == "Install").PerformClick();
+
+            form.Close();
+            Assert.False(form.IsDisposed);
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            while (!close.Enabled && stopwatch.ElapsedMilliseconds < 60000) {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+
+            Assert.Contains(form.Controls.Cast<Control>(), control => control.Text.StartsWith("Installed successfully."));
+            Assert.True(buttons.Single(button => button.Text == "Launch").Visible);
+            form.Close();
+            Assert.True(form.IsDisposed || !form.Visible);
+        }
+    }
+
+    [Fact]
     public void DetectNativeArchitecture_NamesThisMachine() {
         string expected = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "ARM64"
             : RuntimeInformation.OSArchitecture == Architecture.X64 ? "x64" : "x86";
