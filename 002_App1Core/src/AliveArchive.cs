@@ -259,7 +259,7 @@ public static class AliveArchive
         // cannot fail.
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(16, 8), checked((ulong)unchecked(manifestBytes.LongLength)));
 
-        var outputFolder = Path.GetDirectoryName(destinationPath) ?? throw new IOException("Destination directory is unavailable.");
+        var outputFolder = Path.GetDirectoryName(Path.GetFullPath(destinationPath)) ?? throw new IOException("Destination directory is unavailable.");
         Directory.CreateDirectory(outputFolder);
         // The temp file sits in the destination folder so that the final move stays on the same
         // volume, and the leading dot plus the GUID keep it apart from real files.
