@@ -108,8 +108,9 @@ public static class BatchPairMatcher
         }
 
         var usedVideos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Several confident photos sharing one identifier, or one photo against several videos
-        // with that identifier, cannot be resolved and the identifier is reported as ambiguous.
+        // Several confident photos sharing one identifier, one photo against several videos with
+        // that identifier, or an identifier another photo already made ambiguous, cannot be
+        // resolved and the identifier is reported as ambiguous.
         foreach (var group in confidentPhotos
             .GroupBy(item => item.Identifier, StringComparer.OrdinalIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase))
@@ -118,7 +119,7 @@ public static class BatchPairMatcher
             // Every confident identifier came from videosByIdentifier, so the empty fallback is
             // not expected to be hit.
             var videoCandidates = videosByIdentifier.TryGetValue(group.Key, out var value) ? value : [];
-            if (photoCandidates.Count == 1 && videoCandidates.Count == 1)
+            if (photoCandidates.Count == 1 && videoCandidates.Count == 1 && !ambiguous.Contains(group.Key))
             {
                 var photo = photoCandidates[0].Path;
                 var video = videoCandidates[0].Path;
